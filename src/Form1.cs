@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -31,6 +32,7 @@ namespace WindowsFormsApplication1
         String TEMP_FILE = "";
         String TEMP = "";
         String thumbprint = "9E0EADA06935BD237A4472A88D936749AC110247";
+        String REGISTRY_URL = ConfigurationManager.AppSettings["RegistryUrl"];
 
         public Form1()
         {
@@ -77,6 +79,9 @@ namespace WindowsFormsApplication1
                     if (USER_CERTIFICATE.GetIssuerName().IndexOf("OGRN=") >= 0)
                         issuerOgrn = USER_CERTIFICATE.GetIssuerName().Substring(USER_CERTIFICATE.GetIssuerName().IndexOf("OGRN=") + 5, 13);
                     
+                    if (USER_CERTIFICATE.GetIssuerName().IndexOf("OID.1.2.643.100.1=") >= 0)
+                        issuerOgrn = USER_CERTIFICATE.GetIssuerName().Substring(USER_CERTIFICATE.GetIssuerName().IndexOf("OID.1.2.643.100.1=") + 18, 13);
+
                     // Same lookup for the Cyrillic attribute name. When both are present, this one
                     // wins because it runs last.
                     if (USER_CERTIFICATE.GetIssuerName().IndexOf("ОГРН=") >= 0)
@@ -90,7 +95,7 @@ namespace WindowsFormsApplication1
                     AuthorityKeyIdentifier.Value = "2.5.29.35";
                     asndata = new AsnEncodedData(AuthorityKeyIdentifier, USER_CERTIFICATE.RawData);
 
-                    AKI = asndata.Format(true);
+                    AKI = asndata.Format(true).Replace(" ", "").ToUpper();
                     
                     if (!issuerOgrn.Equals("1061001070041"))
                         MessageBox.Show("Сертификат стороннего УЦ! Будь, что будет!", "CertChainsInstall", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -166,7 +171,7 @@ namespace WindowsFormsApplication1
                 TEMP_FILE = CERT_DIR + "temp.html";
 
                 webClient = new WebClient();
-                webClient.DownloadFile("https://e-trust.gosuslugi.ru/CA/View?ogrn=" + issuerOgrn, TEMP_FILE);
+                webClient.DownloadFile(REGISTRY_URL + "/CA/View?ogrn=" + issuerOgrn, TEMP_FILE);
                 streamReader = new StreamReader(TEMP_FILE);
                 while (streamReader.EndOfStream == false)
                     TEMP = TEMP + streamReader.ReadLine();
@@ -185,7 +190,7 @@ namespace WindowsFormsApplication1
                 // is the length of "thumbprint" plus the one separator character that follows it.
                 thumbprint = TEMP.Substring(TEMP.LastIndexOf("thumbprint") + 11, 40);
 
-                webClient.DownloadFile("https://e-trust.gosuslugi.ru/Shared/DownloadCert?thumbprint=" + thumbprint, CA_CERTIFICATE_FILE);
+                webClient.DownloadFile(REGISTRY_URL + "/Shared/DownloadCert?thumbprint=" + thumbprint, CA_CERTIFICATE_FILE);
                 // The downloaded file is used only if its thumbprint matches the one requested and
                 // its subject key identifier matches the expected authority key identifier.
                 USER_CERTIFICATE = LoadDownloadedCertificate(CA_CERTIFICATE_FILE, thumbprint, AKI);
@@ -197,6 +202,9 @@ namespace WindowsFormsApplication1
                 if (USER_CERTIFICATE.GetIssuerName().IndexOf("OGRN=") >= 0)
                     issuerOgrn = USER_CERTIFICATE.GetIssuerName().Substring(USER_CERTIFICATE.GetIssuerName().IndexOf("OGRN=") + 5, 13);
 
+                if (USER_CERTIFICATE.GetIssuerName().IndexOf("OID.1.2.643.100.1=") >= 0)
+                    issuerOgrn = USER_CERTIFICATE.GetIssuerName().Substring(USER_CERTIFICATE.GetIssuerName().IndexOf("OID.1.2.643.100.1=") + 18, 13);
+
                 if (USER_CERTIFICATE.GetIssuerName().IndexOf("ОГРН=") >= 0)
                     issuerOgrn = USER_CERTIFICATE.GetIssuerName().Substring(USER_CERTIFICATE.GetIssuerName().IndexOf("ОГРН=") + 5, 13);
 
@@ -204,7 +212,7 @@ namespace WindowsFormsApplication1
                 AuthorityKeyIdentifier.Value = "2.5.29.35";
                 asndata = new AsnEncodedData(AuthorityKeyIdentifier, USER_CERTIFICATE.RawData);
 
-                AKI = asndata.Format(true);
+                AKI = asndata.Format(true).Replace(" ", "").ToUpper();
                 
 
                 while ((AKI.Substring(AKI.IndexOf("8014") + 44, 6)).Equals("A18201") == false)
@@ -226,7 +234,7 @@ namespace WindowsFormsApplication1
 
                 CA_CERTIFICATE_FILE = CERT_DIR + AKI + ".cer";
 
-                webClient.DownloadFile("https://e-trust.gosuslugi.ru/CA/View?ogrn=" + issuerOgrn, TEMP_FILE);
+                webClient.DownloadFile(REGISTRY_URL + "/CA/View?ogrn=" + issuerOgrn, TEMP_FILE);
                 streamReader = new StreamReader(TEMP_FILE);
                 while (streamReader.EndOfStream == false)
                     TEMP = TEMP + streamReader.ReadLine();
@@ -239,7 +247,7 @@ namespace WindowsFormsApplication1
 
                 thumbprint = TEMP.Substring(TEMP.LastIndexOf("thumbprint") + 11, 40);
 
-                webClient.DownloadFile("https://e-trust.gosuslugi.ru/Shared/DownloadCert?thumbprint=" + thumbprint, CA_CERTIFICATE_FILE);
+                webClient.DownloadFile(REGISTRY_URL + "/Shared/DownloadCert?thumbprint=" + thumbprint, CA_CERTIFICATE_FILE);
                 USER_CERTIFICATE = LoadDownloadedCertificate(CA_CERTIFICATE_FILE, thumbprint, AKI);
                 store = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadWrite);
@@ -250,6 +258,9 @@ namespace WindowsFormsApplication1
                 if (USER_CERTIFICATE.GetIssuerName().IndexOf("OGRN=") >= 0)
                     issuerOgrn = USER_CERTIFICATE.GetIssuerName().Substring(USER_CERTIFICATE.GetIssuerName().IndexOf("OGRN=") + 5, 13);
 
+                if (USER_CERTIFICATE.GetIssuerName().IndexOf("OID.1.2.643.100.1=") >= 0)
+                    issuerOgrn = USER_CERTIFICATE.GetIssuerName().Substring(USER_CERTIFICATE.GetIssuerName().IndexOf("OID.1.2.643.100.1=") + 18, 13);
+
                 if (USER_CERTIFICATE.GetIssuerName().IndexOf("ОГРН=") >= 0)
                     issuerOgrn = USER_CERTIFICATE.GetIssuerName().Substring(USER_CERTIFICATE.GetIssuerName().IndexOf("ОГРН=") + 5, 13);
 
@@ -257,7 +268,7 @@ namespace WindowsFormsApplication1
                 AuthorityKeyIdentifier.Value = "2.5.29.35";
                 asndata = new AsnEncodedData(AuthorityKeyIdentifier, USER_CERTIFICATE.RawData);
 
-                AKI = asndata.Format(true);
+                AKI = asndata.Format(true).Replace(" ", "").ToUpper();
 
 
                 while ((AKI.Substring(AKI.IndexOf("8014") + 44, 6)).Equals("A18201") == false)
@@ -276,7 +287,7 @@ namespace WindowsFormsApplication1
 
                 CA_CERTIFICATE_FILE = CERT_DIR + AKI + ".cer";
 
-                webClient.DownloadFile("https://e-trust.gosuslugi.ru/CA/View?ogrn=" + issuerOgrn, TEMP_FILE);
+                webClient.DownloadFile(REGISTRY_URL + "/CA/View?ogrn=" + issuerOgrn, TEMP_FILE);
                 streamReader = new StreamReader(TEMP_FILE);
                 while (streamReader.EndOfStream == false)
                     TEMP = TEMP + streamReader.ReadLine();
@@ -289,7 +300,7 @@ namespace WindowsFormsApplication1
 
                 thumbprint = TEMP.Substring(TEMP.LastIndexOf("thumbprint") + 11, 40);
 
-                webClient.DownloadFile("https://e-trust.gosuslugi.ru/Shared/DownloadCert?thumbprint=" + thumbprint, CA_CERTIFICATE_FILE);
+                webClient.DownloadFile(REGISTRY_URL + "/Shared/DownloadCert?thumbprint=" + thumbprint, CA_CERTIFICATE_FILE);
                 X509Certificate2 rootCertificate = LoadDownloadedCertificate(CA_CERTIFICATE_FILE, thumbprint, AKI);
                 // The third level must be self-signed before it goes into the Root store.
                 // Otherwise the whole install ends in the error message, and the two CA-store
