@@ -28,6 +28,7 @@ namespace WindowsFormsApplication1
         String CERT_DIR = "";
         String USER_CERTIFICATE_FILE = "";
         String SELECT_FILE = "";
+        String SELECT_AKI = "42E1D29615124F6724B09FA662F8B8B0DFFBD432";
         String CA_CERTIFICATE_FILE = "42E1D29615124F6724B09FA662F8B8B0DFFBD432.cer";
         String TEMP_FILE = "";
         String TEMP = "";
@@ -120,6 +121,7 @@ namespace WindowsFormsApplication1
                     // authority key identifier. The download page and the file name are both keyed
                     // on this string.
                     AKI = AKI.Substring(AKI.IndexOf("8014") + 4, 40);
+                    SELECT_AKI = AKI;
                 }
                 catch
                 {
@@ -329,10 +331,10 @@ namespace WindowsFormsApplication1
             {
                 MessageBox.Show("Что-то пошло не так! Обратитесь в техническую поддержку вашего УЦ.", "CertChainsInstall", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            // Restores the defaults and the selected certificate's OGRN whether or not the install
-            // succeeded, so pressing the button again starts from the same state.
+            // Restores the defaults and the selected certificate's OGRN and key identifier whether or
+            // not the install succeeded, so pressing the button again starts from the same state.
             USER_CERTIFICATE_FILE = SELECT_FILE;
-            AKI = "42E1D29615124F6724B09FA662F8B8B0DFFBD432";
+            AKI = SELECT_AKI;
             thumbprint = "9E0EADA06935BD237A4472A88D936749AC110247";
 
             issuerOgrn = Ogrn;

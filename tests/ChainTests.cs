@@ -69,6 +69,17 @@ public class ChainTests : IDisposable
         Assert.False(File.Exists("temp.html"));
     }
 
+    [Fact]
+    public void InstallingAgainStartsOnceMoreFromTheChosenCertificate()
+    {
+        // Issued under the Teltelor CA's renewed key, so its key identifier is not the built-in one.
+        Press("button_choose", Data("teltelor-renewed-user.cer"));
+        Assert.Equal(new[] { Success }, Press("button_chain"));
+        Assert.Equal(new[] { Success }, Press("button_chain"));
+        Assert.True(InStore(StoreName.CertificateAuthority, "teltelor-renewed"));
+        Assert.False(InStore(StoreName.CertificateAuthority, "teltelor"));
+    }
+
     [Theory]
     [InlineData(DialogResult.Yes, new[] { NoCertificate, Success })]
     [InlineData(DialogResult.No, new[] { NoCertificate })]
@@ -121,7 +132,7 @@ public class ChainTests : IDisposable
         {
             X509Store store = new X509Store(name, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
-            foreach (String certificate in new[] { "root", "head", "teltelor" })
+            foreach (String certificate in new[] { "root", "head", "teltelor", "root-renewed", "head-renewed", "teltelor-renewed" })
                 store.Remove(Chain(certificate));
             store.Close();
         }
