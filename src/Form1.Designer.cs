@@ -5,7 +5,7 @@ namespace WindowsFormsApplication1
         /// <summary>
         /// Required designer variable.
         /// </summary>
-        private System.Windows.Forms.Button button2;
+        private System.Windows.Forms.Button button_close;
         private System.Windows.Forms.Button button_chain;
         private System.Windows.Forms.Button button_choose;
         private System.Windows.Forms.TextBox textBox_CERT;
@@ -34,21 +34,21 @@ namespace WindowsFormsApplication1
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Form1));
-            this.button2 = new System.Windows.Forms.Button();
+            this.button_close = new System.Windows.Forms.Button();
             this.button_chain = new System.Windows.Forms.Button();
             this.button_choose = new System.Windows.Forms.Button();
             this.textBox_CERT = new System.Windows.Forms.TextBox();
             this.SuspendLayout();
             // 
-            // button2
+            // button_close
             // 
-            this.button2.Location = new System.Drawing.Point(463, 69);
-            this.button2.Name = "button2";
-            this.button2.Size = new System.Drawing.Size(75, 23);
-            this.button2.TabIndex = 1;
-            this.button2.Text = "Закрыть";
-            this.button2.UseVisualStyleBackColor = true;
-            this.button2.Click += new System.EventHandler(this.button2_Click);
+            this.button_close.Location = new System.Drawing.Point(463, 69);
+            this.button_close.Name = "button_close";
+            this.button_close.Size = new System.Drawing.Size(75, 23);
+            this.button_close.TabIndex = 1;
+            this.button_close.Text = "Закрыть";
+            this.button_close.UseVisualStyleBackColor = true;
+            this.button_close.Click += new System.EventHandler(this.button_close_Click);
             // 
             // button_chain
             // 
@@ -58,7 +58,7 @@ namespace WindowsFormsApplication1
             this.button_chain.TabIndex = 3;
             this.button_chain.Text = "Установить цепочку сертификации до Головного УЦ";
             this.button_chain.UseVisualStyleBackColor = true;
-            this.button_chain.Click += new System.EventHandler(this.button4_Click);
+            this.button_chain.Click += new System.EventHandler(this.button_chain_Click);
             // 
             // button_choose
             // 
@@ -68,7 +68,7 @@ namespace WindowsFormsApplication1
             this.button_choose.TabIndex = 5;
             this.button_choose.Text = "Выбрать сертификат";
             this.button_choose.UseVisualStyleBackColor = true;
-            this.button_choose.Click += new System.EventHandler(this.button6_Click);
+            this.button_choose.Click += new System.EventHandler(this.button_choose_Click);
             // 
             // textBox_CERT
             // 
@@ -77,7 +77,7 @@ namespace WindowsFormsApplication1
             this.textBox_CERT.ReadOnly = true;
             this.textBox_CERT.Size = new System.Drawing.Size(378, 20);
             this.textBox_CERT.TabIndex = 6;
-            this.textBox_CERT.TextChanged += new System.EventHandler(this.textBox1_TextChanged);
+            this.textBox_CERT.TextChanged += new System.EventHandler(this.textBox_CERT_TextChanged);
             // 
             // Form1
             // 
@@ -87,7 +87,7 @@ namespace WindowsFormsApplication1
             this.Controls.Add(this.textBox_CERT);
             this.Controls.Add(this.button_choose);
             this.Controls.Add(this.button_chain);
-            this.Controls.Add(this.button2);
+            this.Controls.Add(this.button_close);
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "Form1";
             this.Text = "Установка цепочек сертификации удостоверяющего центра ООО \"Teltelor\"";

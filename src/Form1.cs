@@ -43,7 +43,7 @@ namespace WindowsFormsApplication1
         private void Form1_Load(object sender, EventArgs e)
         { }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void button_close_Click(object sender, EventArgs e)
         {
             System.Windows.Forms.Application.Exit();
         }
@@ -54,7 +54,7 @@ namespace WindowsFormsApplication1
         private void openFileDialog1_FileOk(object sender, CancelEventArgs e)
         { }
 
-        private void button6_Click(object sender, EventArgs e)
+        private void button_choose_Click(object sender, EventArgs e)
         {
             System.Windows.Forms.OpenFileDialog file = new System.Windows.Forms.OpenFileDialog();
             file.InitialDirectory = CERT_DIR;
@@ -88,7 +88,7 @@ namespace WindowsFormsApplication1
                     if (USER_CERTIFICATE.GetIssuerName().IndexOf("ОГРН=") >= 0)
                         issuerOgrn = USER_CERTIFICATE.GetIssuerName().Substring(USER_CERTIFICATE.GetIssuerName().IndexOf("ОГРН=") + 5, 13);
 
-                    // Saved so that button4_Click can restore the selected certificate's issuer
+                    // Saved so that button_chain_Click can restore the selected certificate's issuer
                     // OGRN after walking up the chain.
                     Ogrn = issuerOgrn;
 
@@ -131,7 +131,7 @@ namespace WindowsFormsApplication1
             }            
         }
 
-        private void textBox1_TextChanged(object sender, EventArgs e)
+        private void textBox_CERT_TextChanged(object sender, EventArgs e)
         {
         }
 
@@ -140,7 +140,7 @@ namespace WindowsFormsApplication1
         /// self-signed root into the Root store. Each step derives the next issuer OGRN and key
         /// identifier from the certificate it has just downloaded.
         /// </summary>
-        private void button4_Click(object sender, EventArgs e)
+        private void button_chain_Click(object sender, EventArgs e)
         {
             // With no certificate selected, the built-in issuer OGRN and key identifier are used
             // as the starting point.

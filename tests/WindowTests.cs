@@ -18,7 +18,7 @@ public class WindowTests
             Assert.Equal("Установка цепочек сертификации удостоверяющего центра ООО \"Teltelor\"", form.Text);
             Assert.Equal("Выбрать сертификат", form.Controls["button_choose"].Text);
             Assert.Equal("Установить цепочку сертификации до Головного УЦ", form.Controls["button_chain"].Text);
-            Assert.Equal("Закрыть", form.Controls["button2"].Text);
+            Assert.Equal("Закрыть", form.Controls["button_close"].Text);
             Assert.True(((TextBox)form.Controls["textBox_CERT"]).ReadOnly);
             Assert.IsType<Icon>(new ComponentResourceManager(typeof(Form1)).GetObject("$this.Icon"));
         }
@@ -33,7 +33,7 @@ public class WindowTests
         CloseReason reason = CloseReason.None;
         form.FormClosing += delegate(object sender, FormClosingEventArgs e) { reason = e.CloseReason; };
         Timer click = new Timer { Interval = 200 };
-        click.Tick += delegate { click.Stop(); ((Button)form.Controls["button2"]).PerformClick(); };
+        click.Tick += delegate { click.Stop(); ((Button)form.Controls["button_close"]).PerformClick(); };
         click.Start();
         Timer guard = new Timer { Interval = 10000 };
         guard.Tick += delegate { guard.Stop(); form.Close(); };
