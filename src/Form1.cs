@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Configuration;
 using System.IO;
 using System.Net;
@@ -20,7 +19,6 @@ namespace WindowsFormsApplication1
         WebClient webClient;
         FileInfo file;
 
-        Label endselect, end;
         DialogResult result;
 
         String AKI = "42E1D29615124F6724B09FA662F8B8B0DFFBD432";
@@ -47,12 +45,6 @@ namespace WindowsFormsApplication1
         {
             System.Windows.Forms.Application.Exit();
         }
-
-        private void button3_Click(object sender, EventArgs e)
-        { }
-
-        private void openFileDialog1_FileOk(object sender, CancelEventArgs e)
-        { }
 
         private void button_choose_Click(object sender, EventArgs e)
         {
